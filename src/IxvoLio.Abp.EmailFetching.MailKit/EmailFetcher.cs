@@ -57,7 +57,7 @@ namespace IxvoLio.Abp.EmailFetching.MailKit
                 var notSeen = await _settingProvider.IsTrueAsync("IxvoLio.Abp.EmailFetching.Imap.SearchNotSeen").ConfigureAwait(false);
                 var search = notSeen ? SearchQuery.NotSeen : SearchQuery.All;
                 // An empty or missing setting converts to 0, which disables the date filter.
-                var days = (await _settingProvider.GetOrNullAsync("IxvoLio.Abp.EmailFetching.Imap.SearchDays").ConfigureAwait(false)).To<int>();
+                int.TryParse(await _settingProvider.GetOrNullAsync("IxvoLio.Abp.EmailFetching.Imap.SearchDays").ConfigureAwait(false), out var days);
                 if (days > 0)
                 {
                     // With a value of 7, only messages delivered after seven days before the local
@@ -178,7 +178,7 @@ namespace IxvoLio.Abp.EmailFetching.MailKit
             string pwd = await _settingProvider.GetOrNullAsync("IxvoLio.Abp.EmailFetching.Imap.Password").ConfigureAwait(false);
             // With SSL enabled the connection is encrypted from the start; otherwise STARTTLS is
             // used only when the server offers it.
-            await client.ConnectAsync(host, port, ssl ? MailKit.Security.SecureSocketOptions.SslOnConnect : MailKit.Security.SecureSocketOptions.StartTlsWhenAvailable).ConfigureAwait(false);
+            await client.ConnectAsync(host, port, ssl ? global::MailKit.Security.SecureSocketOptions.SslOnConnect : global::MailKit.Security.SecureSocketOptions.StartTlsWhenAvailable).ConfigureAwait(false);
             await client.AuthenticateAsync(userName, pwd).ConfigureAwait(false);
             // Sends the IMAP ID command with this module's name and version.
             await client.IdentifyAsync(new ImapImplementation
