@@ -51,7 +51,7 @@ namespace Volo.Abp.Settings
         public abstract void Define(ISettingDefinitionContext context);
     }
 
-    public class ConfigurationSettingProvider : ISettingProvider, ISettingDefinitionContext, ITransientDependency
+    public class ConfigurationSettingProvider : ISettingProvider, ISettingDefinitionContext, ISingletonDependency
     {
         private readonly IConfiguration _configuration;
         private readonly HashSet<string> _names = new HashSet<string>();
