@@ -57,7 +57,8 @@ namespace IxvoLio.Abp.EmailFetching.MailKit
                 var notSeen = await _settingProvider.IsTrueAsync("IxvoLio.Abp.EmailFetching.Imap.SearchNotSeen").ConfigureAwait(false);
                 var search = notSeen ? SearchQuery.NotSeen : SearchQuery.All;
                 // An empty or missing setting converts to 0, which disables the date filter.
-                int.TryParse(await _settingProvider.GetOrNullAsync("IxvoLio.Abp.EmailFetching.Imap.SearchDays").ConfigureAwait(false), out var days);
+                var searchDays = await _settingProvider.GetOrNullAsync("IxvoLio.Abp.EmailFetching.Imap.SearchDays").ConfigureAwait(false);
+                var days = searchDays.IsNullOrWhiteSpace() ? 0 : searchDays.To<int>();
                 if (days > 0)
                 {
                     // With a value of 7, only messages delivered after seven days before the local
