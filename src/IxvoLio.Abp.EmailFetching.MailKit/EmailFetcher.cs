@@ -41,7 +41,7 @@ namespace IxvoLio.Abp.EmailFetching.MailKit
 
         public async Task FetchAsync()
         {
-            using var client = await BuildClientAsync().ConfigureAwait(false);
+            using (var client = await BuildClientAsync().ConfigureAwait(false))
             {
                 var account = await _settingProvider.GetOrNullAsync("IxvoLio.Abp.EmailFetching.Imap.UserName").ConfigureAwait(false);
                 var folder = await _settingProvider.GetOrNullAsync("IxvoLio.Abp.EmailFetching.Imap.DefaultFolder").ConfigureAwait(false);
@@ -127,13 +127,13 @@ namespace IxvoLio.Abp.EmailFetching.MailKit
                 // Disconnecting with true sends LOGOUT so the server ends the session cleanly
                 // before the client is disposed.
                 await client.DisconnectAsync(true).ConfigureAwait(false);
-            };
+            }
         }
 
         public async Task<IEnumerable<string>> GetAllFolderPathsAsync()
         {
             var list = new List<string>();
-            using var client = await BuildClientAsync().ConfigureAwait(false);
+            using (var client = await BuildClientAsync().ConfigureAwait(false))
             {
                 var namespaces = client.PersonalNamespaces;
                 // Only the first personal namespace is listed; with none, an empty list is
