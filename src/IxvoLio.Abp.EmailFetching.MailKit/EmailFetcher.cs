@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using MailKit;
 using MailKit.Net.Imap;
 using MailKit.Search;
+using MailKit.Security;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.Settings;
 using Microsoft.Extensions.Logging;
@@ -179,7 +180,7 @@ namespace IxvoLio.Abp.EmailFetching.MailKit
             string pwd = await _settingProvider.GetOrNullAsync("IxvoLio.Abp.EmailFetching.Imap.Password").ConfigureAwait(false);
             // With SSL enabled the connection is encrypted from the start; otherwise STARTTLS is
             // used only when the server offers it.
-            await client.ConnectAsync(host, port, ssl ? global::MailKit.Security.SecureSocketOptions.SslOnConnect : global::MailKit.Security.SecureSocketOptions.StartTlsWhenAvailable).ConfigureAwait(false);
+            await client.ConnectAsync(host, port, ssl ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTlsWhenAvailable).ConfigureAwait(false);
             await client.AuthenticateAsync(userName, pwd).ConfigureAwait(false);
             // Sends the IMAP ID command with this module's name and version.
             await client.IdentifyAsync(new ImapImplementation
